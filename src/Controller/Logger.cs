@@ -35,7 +35,7 @@ namespace RenreZo.Controller
         }
 
 
-        public void AddReaderEvent(string description, string eventType, bool syncToUIThread)
+        public void AddReaderEvent(string description, string eventType, bool syncToUIThread = false)
         {
             if (Settings.Default.EnableLogging)
             {

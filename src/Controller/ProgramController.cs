@@ -308,7 +308,7 @@ namespace RenreZo.Controller
                                     using (ledController = new LEDAndBuzzerController(readerWrapper, _logger))
                                     {
                                         // Flash the LED briefly - minimum number of cycles is 2 by trial and error
-                                        await ledController.FlashLED(false, true, on: 30, off: 3);
+                                        await ledController.FlashLED(false, true, 30, 3, false, true);
                                     }
                                 }
                                 catch (Exception ex) { _logger.AddReaderEvent("Exception while flashing green LED for scan - most likely keytag removed too quickly : " + ex.Message, "LED/Buzzer Error", true); }
@@ -444,7 +444,7 @@ namespace RenreZo.Controller
                             UpdateDisplayAndLogsAfterCardRead(balloonText, finalLogDescription, finalLogTitle, changeReaderStatusToKeyfob, readerStatus, success, balloonImage);
                             
                             // Finish the final two cycles after display sorted
-                            if (directLEDControl) await ledController.ContinueLEDAndBuzzerWarning();
+                            if (directLEDControl) await ledController.ContinueLEDAndBuzzerWarning(false, true);
                             else await ledController.SoundBuzzerWarning(20, 2);
                         }
                     }
