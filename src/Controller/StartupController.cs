@@ -38,6 +38,8 @@ namespace RenreZo.Controller
             // later copy into ReaderStatus relies on that.
             await CheckForReaders();
             await IntroduceDelay();
+            await ConfigureLEDAndBuzzer();
+            await IntroduceDelay();
             await CheckForNoMiniDriverOrCPS();            
             await IntroduceDelay();
             await CheckForInternet();
