@@ -167,13 +167,12 @@ namespace RenreZo.NFCReader
             }
         }
         /// <summary>
-        /// 0xFF marks the three-byte length form; its two length bytes are read in machine byte
-        /// order.
+        /// 0xFF marks the three-byte length form; its two length bytes are big-endian.
         /// </summary>
         private ushort GetVLength(byte[] tl)
         {
             if (tl[1] == 255)
-                return BitConverter.ToUInt16(tl, 2);
+                return (ushort)((tl[2] << 8) | tl[3]);
 
             return (ushort)tl[1];
         }
@@ -181,7 +180,8 @@ namespace RenreZo.NFCReader
         {
             if (vLength < 255)
                 return 2;
-            return 3;
+            // Tag, 0xFF and the two length bytes.
+            return 4;
         }
     }
 }

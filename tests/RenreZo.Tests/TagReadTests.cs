@@ -36,5 +36,19 @@ namespace RenreZo.Tests
                 Assert.Equal("https://portal.vendor.example/keytag/5150", domain.RedirectedURL());
             }
         }
+
+        [Fact]
+        public void NdefMessageOf255BytesOrMoreIsReadWhole()
+        {
+            using (var readers = new StandInReader())
+            {
+                string address = "portal.vendor.example/keytag/" + new string('7', 300);
+                // NTAG216: 872 bytes of data.
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(
+                    StandInReader.NdefTlv(StandInReader.UriMessage(address)), dataSize8: 0x6D));
+
+                Assert.Equal("https://" + address, ReadAddress(StandInReader.Hex(StandInReader.UltralightAtr)));
+            }
+        }
     }
 }
