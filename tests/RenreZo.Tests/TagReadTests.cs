@@ -1,3 +1,5 @@
+using System;
+using PCSC.Exceptions;
 using RenreZo.Controller;
 using RenreZo.NFCReader;
 using Xunit;
@@ -6,15 +8,17 @@ namespace RenreZo.Tests
 {
     public class TagReadTests : SettingsTest
     {
+        private static readonly byte[] Atr = StandInReader.Hex(StandInReader.UltralightAtr);
+
         /// <summary>
         /// Reads a keytag on a stand-in reader as ProgramController does on a scan, and gives the
         /// address it would open.
         /// </summary>
-        private static string ReadAddress(byte[] atr)
+        private static string ReadAddress()
         {
             string reader = new NFCMonitor().GetReaders()[0];
             using (var readerWrapper = new NFCReaderWrapper(reader))
-            using (var cardReader = new NFCCardReader(readerWrapper, atr))
+            using (var cardReader = new NFCCardReader(readerWrapper, Atr))
             {
                 cardReader.CheckCardHasData();
                 byte[] ndef = cardReader.GetFirstNDEF();
@@ -22,15 +26,19 @@ namespace RenreZo.Tests
             }
         }
 
+        private static byte[] UriTlv(string address)
+        {
+            return StandInReader.NdefTlv(StandInReader.UriMessage(address));
+        }
+
         [Fact]
         public void KeytagOnReaderGivesItsWebAddress()
         {
             using (var readers = new StandInReader())
             {
-                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(
-                    StandInReader.NdefTlv(StandInReader.UriMessage("portal.vendor.example/keytag/5150"))));
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(UriTlv("portal.vendor.example/keytag/5150")));
 
-                var domain = new DomainNameController(ReadAddress(StandInReader.Hex(StandInReader.UltralightAtr)));
+                var domain = new DomainNameController(ReadAddress());
 
                 Assert.True(domain.RelevantURL());
                 Assert.Equal("https://portal.vendor.example/keytag/5150", domain.RedirectedURL());
@@ -44,11 +52,75 @@ namespace RenreZo.Tests
             {
                 string address = "portal.vendor.example/keytag/" + new string('7', 300);
                 // NTAG216: 872 bytes of data.
-                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(
-                    StandInReader.NdefTlv(StandInReader.UriMessage(address)), dataSize8: 0x6D));
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(UriTlv(address), dataSize8: 0x6D));
 
-                Assert.Equal("https://" + address, ReadAddress(StandInReader.Hex(StandInReader.UltralightAtr)));
+                Assert.Equal("https://" + address, ReadAddress());
             }
+        }
+
+        [Fact]
+        public void CardNotFormattedAsNfcForumType2Version1IsNotSupported()
+        {
+            using (var readers = new StandInReader())
+            {
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(UriTlv("portal.vendor.example/k"), ccMagic: 0x00));
+                Assert.Contains("NFC Forum Standards", Assert.Throws<NotSupportedException>(() => ReadAddress()).Message);
+
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(UriTlv("portal.vendor.example/k"), ccVersion: 0x20));
+                Assert.Contains("Type 2 version 1.0", Assert.Throws<NotSupportedException>(() => ReadAddress()).Message);
+            }
+        }
+
+        [Fact]
+        public void BlankKeytagHasNoNdefMessage()
+        {
+            using (var readers = new StandInReader())
+            {
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(new byte[] { 0x03, 0x00, 0xFE }));
+
+                Assert.Null(ReadAddress());
+            }
+        }
+
+        [Fact]
+        public void OtherTlvsAreSteppedOverUntilATerminator()
+        {
+            using (var readers = new StandInReader())
+            {
+                byte[] lockControl = { 0x01, 0x03, 0xA0, 0x10, 0x44 };
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(Concat(lockControl, UriTlv("portal.vendor.example/k"))));
+                Assert.Equal("https://portal.vendor.example/k", ReadAddress());
+
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(Concat(new byte[] { 0xFE }, UriTlv("portal.vendor.example/k"))));
+                Assert.Contains("Terminator", Assert.Throws<NotSupportedException>(() => ReadAddress()).Message);
+            }
+        }
+
+        [Fact]
+        public void CardLiftedOrReadRefusedThrows()
+        {
+            using (var readers = new StandInReader())
+            {
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(UriTlv("portal.vendor.example/k")));
+                using (var readerWrapper = new NFCReaderWrapper(StandInReader.ReaderName))
+                using (var cardReader = new NFCCardReader(readerWrapper, Atr))
+                {
+                    readers.Place(null);
+                    Assert.Throws<RemovedCardException>(() => cardReader.CheckCardHasData());
+                }
+
+                // The memory ends at page 3, so the read of page 4 is refused.
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(new byte[0], dataSize8: 0));
+                Assert.Throws<APDUCommandResponseError>(() => ReadAddress());
+            }
+        }
+
+        private static byte[] Concat(byte[] first, byte[] second)
+        {
+            var all = new byte[first.Length + second.Length];
+            first.CopyTo(all, 0);
+            second.CopyTo(all, first.Length);
+            return all;
         }
     }
 }
