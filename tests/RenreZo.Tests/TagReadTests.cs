@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using PCSC.Exceptions;
 using RenreZo.Controller;
 using RenreZo.NFCReader;
@@ -88,10 +89,10 @@ namespace RenreZo.Tests
             using (var readers = new StandInReader())
             {
                 byte[] lockControl = { 0x01, 0x03, 0xA0, 0x10, 0x44 };
-                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(Concat(lockControl, UriTlv("portal.vendor.example/k"))));
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(lockControl.Concat(UriTlv("portal.vendor.example/k")).ToArray()));
                 Assert.Equal("https://portal.vendor.example/k", ReadAddress());
 
-                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(Concat(new byte[] { 0xFE }, UriTlv("portal.vendor.example/k"))));
+                readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(new byte[] { 0xFE }.Concat(UriTlv("portal.vendor.example/k")).ToArray()));
                 Assert.Contains("Terminator", Assert.Throws<NotSupportedException>(() => ReadAddress()).Message);
             }
         }
@@ -113,14 +114,6 @@ namespace RenreZo.Tests
                 readers.Place(StandInReader.UltralightAtr, StandInReader.Ultralight(new byte[0], dataSize8: 0));
                 Assert.Throws<APDUCommandResponseError>(() => ReadAddress());
             }
-        }
-
-        private static byte[] Concat(byte[] first, byte[] second)
-        {
-            var all = new byte[first.Length + second.Length];
-            first.CopyTo(all, 0);
-            second.CopyTo(all, first.Length);
-            return all;
         }
     }
 }
