@@ -26,8 +26,7 @@ namespace RenreZo.Controller
         {
             if (Properties.Settings.Default.CheckForDalvidexDomain && !String.IsNullOrEmpty(Properties.Settings.Default.WebsiteDomainMatch))
             {
-                // Substring(0, 8) throws on URLs shorter than eight characters.
-                if(_url.Substring(0,8) != "https://" && Properties.Settings.Default.RequireSSL)
+                if(!_url.StartsWith("https://", StringComparison.Ordinal) && Properties.Settings.Default.RequireSSL)
                 {
                     return false;
                 }
@@ -96,7 +95,10 @@ namespace RenreZo.Controller
             }
             else
             {
-                if (Properties.Settings.Default.ReplaceWebsiteDomain && !String.IsNullOrEmpty(Properties.Settings.Default.NewWebsiteDomain))
+                // Only a URL matched by RelevantURL has a domain to replace; with checking off, or no
+                // match list, it is kept.
+                if (Properties.Settings.Default.ReplaceWebsiteDomain && !String.IsNullOrEmpty(Properties.Settings.Default.NewWebsiteDomain)
+                    && Properties.Settings.Default.CheckForDalvidexDomain && !String.IsNullOrEmpty(Properties.Settings.Default.WebsiteDomainMatch))
                 {
                     if (!_relevantURL)
                     {

@@ -18,6 +18,7 @@ namespace RenreZo.Tests
         {
             Assert.False(new DomainNameController("http://portal.vendor.example/keytag/1").RelevantURL());
             Assert.False(new DomainNameController("https://other.example/keytag/1").RelevantURL());
+            Assert.False(new DomainNameController("tag").RelevantURL());
         }
 
         [Fact]
@@ -55,6 +56,10 @@ namespace RenreZo.Tests
             Settings.Default.CheckForDalvidexDomain = false;
 
             Assert.Equal("http://other.example/", Redirect("http://other.example/"));
+
+            Settings.Default.ReplaceWebsiteDomain = true;
+            Settings.Default.NewWebsiteDomain = "https://x.vendor.example/";
+            Assert.Equal("https://portal.vendor.example/keytag/1", Redirect("https://portal.vendor.example/keytag/1"));
         }
     }
 }
