@@ -429,6 +429,7 @@ namespace RenreZo.Controller
             // If ACR1252 reader and the scan did not succeed, then flash red LED (or buzz buzzer)
             if (!success && (directLEDControl | acr1252))
             {
+                bool displayUpdated = false;
                 try
                 {
                     // A fresh wrapper is opened because the one from the scan has already been
@@ -442,6 +443,7 @@ namespace RenreZo.Controller
                             else await ledController.SoundBuzzerWarning(20, 1);
                             // And balloon and event log results for all scan statuses - avoids the case of 'hanging' while the LED/buzzer generates the error
                             UpdateDisplayAndLogsAfterCardRead(balloonText, finalLogDescription, finalLogTitle, changeReaderStatusToKeyfob, readerStatus, success, balloonImage);
+                            displayUpdated = true;
                             
                             // Finish the final two cycles after display sorted
                             if (directLEDControl) await ledController.ContinueLEDAndBuzzerWarning(false, true);
@@ -450,6 +452,8 @@ namespace RenreZo.Controller
                     }
                 }
                 catch (Exception ex) { _logger.AddReaderEvent("Error while setting red LED/buzzer - " + ex.Message, "LED/buzzer error", true); }
+                // The result is still shown when the LED/buzzer failed before it was displayed.
+                if (!displayUpdated) UpdateDisplayAndLogsAfterCardRead(balloonText, finalLogDescription, finalLogTitle, changeReaderStatusToKeyfob, readerStatus, success, balloonImage);
             }
             else UpdateDisplayAndLogsAfterCardRead(balloonText, finalLogDescription, finalLogTitle, changeReaderStatusToKeyfob, readerStatus, success, balloonImage);
         }
