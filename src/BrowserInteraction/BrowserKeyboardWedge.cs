@@ -6,6 +6,7 @@ using PCSC.Iso7816;
 using System.Windows.Input;
 using System.Windows.Forms;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace RenreZo.BrowserInteraction
 {
@@ -19,8 +20,9 @@ namespace RenreZo.BrowserInteraction
             // Check if CAPSLOCk is on in the current state
             bool caseInverted = false;
             // SendKeys types characters with the Caps Lock state still applied, so the case is
-            // inverted up front to end up with the original text.
-            SendKeys.SendWait(ConvertCaseIfCapsLockOn(url, out caseInverted));
+            // inverted up front to end up with the original text. SendKeys reads + ^ % ~ ( ) { } [ ]
+            // as key commands, so each is put in braces to be typed as itself.
+            SendKeys.SendWait(Regex.Replace(ConvertCaseIfCapsLockOn(url, out caseInverted), @"[+^%~(){}\[\]]", "{$0}"));
             SendKeys.SendWait("{ENTER}");
 
             logger.AddReaderEvent("Pasted url into current window with Alt-D, URL, Return" + (caseInverted ? " (but had to invert URL case as CAPSLOCK on)" : ""), "Browser control", true); 
