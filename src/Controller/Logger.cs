@@ -15,9 +15,9 @@ namespace RenreZo.Controller
         {
             get
             {
-                // Reading this property while logging is off adds an entry to the list on each
-                // read, so the getter is not free of side effects.
-                if(!Settings.Default.EnableLogging)
+                // Reading this property while logging is off adds an entry to the list, unless the
+                // last entry already says so, so the getter is not free of side effects.
+                if(!Settings.Default.EnableLogging && (_readerEvents.Count == 0 || _readerEvents[_readerEvents.Count - 1].EventType != "Logging disabled"))
                 {
                     LogReaderEvent("Logging is disabled, please enable in settings", "Logging disabled");
                 }

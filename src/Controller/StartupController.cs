@@ -360,7 +360,7 @@ namespace RenreZo.Controller
                 // From stackoverflow link above ^^^
                 if (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
                 {
-                    RegistryKey localMachine = RegistryKey
+                    using RegistryKey localMachine = RegistryKey
                         .OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                     regKey = localMachine.OpenSubKey(regKeyName);
                 }
@@ -380,6 +380,7 @@ namespace RenreZo.Controller
                     ShowAndLogText("No minidriver registry check failed. This may cause performance issues when scanning Dalvidex keytags.");
                     splash.ServiceDisableStatus = StatusImageEnum.Warning;
                 }
+                regKey?.Dispose();
             }
             catch (Exception ex)
             {

@@ -119,7 +119,8 @@ namespace RenreZo.Windows
             try
             {
                 //Is there a value in this registry key
-                if (!string.IsNullOrEmpty(GetStartupRegistryKey(false).GetValue(REGISTRYVALUENAME, "").ToString()))
+                using RegistryKey regKey = GetStartupRegistryKey(false);
+                if (!string.IsNullOrEmpty(regKey.GetValue(REGISTRYVALUENAME, "").ToString()))
                 {
                     //Yes - so currently on/enabled
                     SetStartupRegistryOffButton.Visibility = Visibility.Visible;
@@ -161,7 +162,8 @@ namespace RenreZo.Windows
             {
                 // The path is wrapped in quotes so that a path containing spaces is still read as
                 // one command by the Run key.
-                GetStartupRegistryKey(true).SetValue(REGISTRYVALUENAME, "\"" + Assembly.GetExecutingAssembly().Location + "\"");
+                using RegistryKey regKey = GetStartupRegistryKey(true);
+                regKey.SetValue(REGISTRYVALUENAME, "\"" + Assembly.GetExecutingAssembly().Location + "\"");
                 SetStartupRegistryOnButton.Visibility = Visibility.Collapsed;
                 SetStartupRegistryOffButton.Visibility = Visibility.Visible;
                 SetStartupRegistryExplainText.Text = "(currently set to on)";
@@ -187,7 +189,7 @@ namespace RenreZo.Windows
         {
             try
             {
-                RegistryKey regKey = GetStartupRegistryKey(true);
+                using RegistryKey regKey = GetStartupRegistryKey(true);
                 // Passing true makes a missing value throw ArgumentException, which is handled in
                 // its own catch below.
                 regKey.DeleteValue(REGISTRYVALUENAME, true);
