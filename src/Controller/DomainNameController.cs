@@ -20,11 +20,17 @@ namespace RenreZo.Controller
         }
 
         /// <summary>
+        /// URLs are matched against the domain list, and so replaced, only with checking on and a
+        /// match list set.
+        /// </summary>
+        private static bool CheckingDomains => Properties.Settings.Default.CheckForDalvidexDomain && !String.IsNullOrEmpty(Properties.Settings.Default.WebsiteDomainMatch);
+
+        /// <summary>
         /// Must be called before RedirectedURL, which uses the match result stored here.
         /// </summary>
         public bool RelevantURL()
         {
-            if (Properties.Settings.Default.CheckForDalvidexDomain && !String.IsNullOrEmpty(Properties.Settings.Default.WebsiteDomainMatch))
+            if (CheckingDomains)
             {
                 if(!_url.StartsWith("https://", StringComparison.Ordinal) && Properties.Settings.Default.RequireSSL)
                 {
@@ -97,8 +103,7 @@ namespace RenreZo.Controller
             {
                 // Only a URL matched by RelevantURL has a domain to replace; with checking off, or no
                 // match list, it is kept.
-                if (Properties.Settings.Default.ReplaceWebsiteDomain && !String.IsNullOrEmpty(Properties.Settings.Default.NewWebsiteDomain)
-                    && Properties.Settings.Default.CheckForDalvidexDomain && !String.IsNullOrEmpty(Properties.Settings.Default.WebsiteDomainMatch))
+                if (Properties.Settings.Default.ReplaceWebsiteDomain && !String.IsNullOrEmpty(Properties.Settings.Default.NewWebsiteDomain) && CheckingDomains)
                 {
                     if (!_relevantURL)
                     {
