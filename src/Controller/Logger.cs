@@ -2,6 +2,7 @@ using RenreZo.Properties;
 using RenreZo.ViewModels;
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows;
 
 namespace RenreZo.Controller
@@ -17,7 +18,7 @@ namespace RenreZo.Controller
             {
                 // Reading this property while logging is off adds an entry to the list, unless the
                 // last entry already says so, so the getter is not free of side effects.
-                if(!Settings.Default.EnableLogging && (_readerEvents.Count == 0 || _readerEvents[_readerEvents.Count - 1].EventType != "Logging disabled"))
+                if(!Settings.Default.EnableLogging && _readerEvents.LastOrDefault()?.EventType != "Logging disabled")
                 {
                     LogReaderEvent("Logging is disabled, please enable in settings", "Logging disabled");
                 }
