@@ -58,7 +58,7 @@ namespace RenreZo.Controller
             // before this constructor runs.
             _logger = ControllerData.Logger;
             _sharedReader = new NFCReaderWrapper(readerName);
-            _reader = _sharedReader.Reader; ;
+            _reader = _sharedReader.Reader;
             _disposeWrapper = true;
             // Monitoring is stopped before Connect because the direct-mode connection below is
             // made while the reader may otherwise be held by the monitor.
@@ -477,13 +477,13 @@ namespace RenreZo.Controller
             // Start at 0x00 and progressively shift in all true/false toggles
             byte behaviour = (ledBlinkOnAccess) ? (byte)0x01 : (byte)0x00;
             // Each flag sets one bit, from 0x01 for the first argument up to 0x80 for the last.
-            behaviour = (showPollingStatus) ? (byte)(behaviour | (byte)0x02) : behaviour;
-            behaviour = (showActivationStatus) ? (byte)(behaviour | (byte)0x04) : behaviour;
-            behaviour = (beepOnCardInsert) ? (byte)(behaviour | (byte)0x08) : behaviour;
-            behaviour = (beepOnCardRemoval) ? (byte)(behaviour | (byte)0x10) : behaviour;
-            behaviour = (beepOnChipReset) ? (byte)(behaviour | (byte)0x20) : behaviour;
-            behaviour = (greenLEDOnStatusChange) ? (byte)(behaviour | (byte)0x40) : behaviour;
-            behaviour = (redLEDOnStatusChange) ? (byte)(behaviour | (byte)0x80) : behaviour;
+            behaviour = (showPollingStatus) ? (byte)(behaviour | 0x02) : behaviour;
+            behaviour = (showActivationStatus) ? (byte)(behaviour | 0x04) : behaviour;
+            behaviour = (beepOnCardInsert) ? (byte)(behaviour | 0x08) : behaviour;
+            behaviour = (beepOnCardRemoval) ? (byte)(behaviour | 0x10) : behaviour;
+            behaviour = (beepOnChipReset) ? (byte)(behaviour | 0x20) : behaviour;
+            behaviour = (greenLEDOnStatusChange) ? (byte)(behaviour | 0x40) : behaviour;
+            behaviour = (redLEDOnStatusChange) ? (byte)(behaviour | 0x80) : behaviour;
             return behaviour;
         }
 
@@ -579,7 +579,7 @@ namespace RenreZo.Controller
         {
             // Bit 0x01 is red and 0x02 is green, so both on gives 0x03.
             byte ledValue = (red) ? (byte)0x01 : (byte)0x00;
-            ledValue = (green) ? (byte)(ledValue | (byte)0x02) : ledValue;
+            ledValue = (green) ? (byte)(ledValue | 0x02) : ledValue;
             return ledValue;
         }
 
@@ -687,13 +687,13 @@ namespace RenreZo.Controller
             // The bit order runs from FinalRed at 0x01 to GreenBlink at 0x80, following the
             // parameter order.
             byte control = (FinalRed) ? (byte)0x01 : (byte)0x00;
-            control = (FinalGreen) ? (byte)(control | (byte)0x02) : control;
-            control = (UpdateRed) ? (byte)(control | (byte)0x04) : control;
-            control = (UpdateGreen) ? (byte)(control | (byte)0x08) : control;
-            control = (InitialRedBlinking) ? (byte)(control | (byte)0x10) : control;
-            control = (InitialGreenBlinking) ? (byte)(control | (byte)0x20) : control;
-            control = (RedBlink) ? (byte)(control | (byte)0x40) : control;
-            control = (GreenBlink) ? (byte)(control | (byte)0x80) : control;
+            control = (FinalGreen) ? (byte)(control | 0x02) : control;
+            control = (UpdateRed) ? (byte)(control | 0x04) : control;
+            control = (UpdateGreen) ? (byte)(control | 0x08) : control;
+            control = (InitialRedBlinking) ? (byte)(control | 0x10) : control;
+            control = (InitialGreenBlinking) ? (byte)(control | 0x20) : control;
+            control = (RedBlink) ? (byte)(control | 0x40) : control;
+            control = (GreenBlink) ? (byte)(control | 0x80) : control;
             return control;
         }
 
@@ -727,20 +727,20 @@ namespace RenreZo.Controller
             switch (buzzerLink)
             {
                 case LegacyBuzzerLink.BuzzerOff:
-                    array[3] = (byte)0x00;
+                    array[3] = 0x00;
                     break;
                 case LegacyBuzzerLink.BuzzerOnT1:
-                    array[3] = (byte)0x01;
+                    array[3] = 0x01;
                     break;
                 case LegacyBuzzerLink.BuzzerOnT2:
-                    array[3] = (byte)0x02;
+                    array[3] = 0x02;
                     break;
                 case LegacyBuzzerLink.BuzzerOnBoth:
-                    array[3] = (byte)0x03;
+                    array[3] = 0x03;
                     break;
                 // Any value outside the enum leaves the buzzer unlinked.
                 default:
-                    array[3] = (byte)0x00;
+                    array[3] = 0x00;
                     break;
             }
             return array;

@@ -97,7 +97,7 @@ namespace RenreZo.Controller
                             // Lights green only after monitoring has started; StopMonitoring turns
                             // it back to red.
                             ledController.DirectLEDControl(false, true);
-                        };
+                        }
                     }
                 }
                 catch (Exception rex) { _logger.AddReaderEvent("Error while setting green LED - " + rex.Message, "LED/buzzer error", true); }

@@ -174,7 +174,7 @@ namespace RenreZo.NFCReader
             if (tl[1] == 255)
                 return (ushort)((tl[2] << 8) | tl[3]);
 
-            return (ushort)tl[1];
+            return tl[1];
         }
         private int GetTLLength(ushort vLength)
         {
