@@ -250,7 +250,6 @@ namespace RenreZo.Controller
         /// </summary>
         public async void CardInsertedHandler(CardStatusEventArgs args)
         {
-            string _readerName = args.ReaderName;
             String balloonText = null;
             KeytagStatusImageEnum balloonImage = KeytagStatusImageEnum.Keyfob;
             bool success = false;
@@ -275,7 +274,7 @@ namespace RenreZo.Controller
                 {
                     // Check the tokenUID, exception thrown if doesn't validate as an NXP token
                     string scanMessage = reader.CheckCardHasData();
-                    _logger.AddReaderEvent(_readerName + ": " + cardType + ", " + scanMessage, "Tag tapped", true);
+                    _logger.AddReaderEvent(args.ReaderName + ": " + cardType + ", " + scanMessage, "Tag tapped", true);
                     // Now read the NDEF data, throws an exception if there's an error
                     byte[] ndefBytes = reader.GetFirstNDEF();
                     // A null result means the tag holds no NDEF record and is reported as blank;
@@ -394,8 +393,7 @@ namespace RenreZo.Controller
                 // An early working version used the inbuilt empty NDEF file (NDEF file 2) for Tag 4 'unblock' data, but latter cards (March 2025+) lock with this containing data (weird)
                 // So now using an extra custom NDEF file that is known to be empty from the start   
                 // So far always know what the card is and can get card data, just can't access unlocked files so not sure it's been blocked
-                string errorMessage = "Card Format Exception : " + ex.Message;
-                finalLogDescription = errorMessage;
+                finalLogDescription = "Card Format Exception : " + ex.Message;
                 finalLogTitle = "Not Supported Error";
                 readerStatus = "Unsupported keytag on reader";
                 changeReaderStatusToKeyfob = true;

@@ -106,8 +106,7 @@ namespace RenreZo.Controller
                 {
                     // A false result means every reader was ignored, which is treated the same as
                     // having no readers at all.
-                    var noPreferredReaderDetected = !SelectPreferredReader(readers);
-                    noReaders = noPreferredReaderDetected;
+                    noReaders = !SelectPreferredReader(readers);
                     if (!overrideArtificialDelay) await IntroduceDelay();
                 }
                 else

@@ -96,7 +96,6 @@ namespace RenreZo.Controller
             {
                 ManagementBaseObject device = (ManagementBaseObject) e.NewEvent["TargetInstance"];
                 
-                string deviceId = device["DeviceID"]?.ToString();
                 string description = device["Description"]?.ToString();
                 string deviceClassGuid = device["ClassGuid"]?.ToString();
                 string friendlyName = device["Name"]?.ToString();
