@@ -54,10 +54,10 @@ namespace RenreZo
                 CustomSplashScreen splash = new CustomSplashScreen();
                 splash.Show();
 
-                StartupController s = new StartupController(splash.viewModel);
+                StartupController startupController = new StartupController(splash.viewModel);
                 // The splash stays open until the whole startup sequence has finished, and
                 // awaiting keeps the UI thread free to draw it meanwhile.
-                await s.RunStartupSequence();
+                await startupController.RunStartupSequence();
 
                 splash.Close();
 
@@ -150,8 +150,8 @@ namespace RenreZo
 
                 if (ControllerData.NotifyIcon != null)
                 {
-                    ScanEventBalloonControl task = new ScanEventBalloonControl("Sorry, something went wrong", KeytagStatusImageEnum.ReaderSmall);
-                    ControllerData.NotifyIcon.ShowCustomBalloon(task, PopupAnimation.Slide, 5000);
+                    ScanEventBalloonControl balloon = new ScanEventBalloonControl("Sorry, something went wrong", KeytagStatusImageEnum.ReaderSmall);
+                    ControllerData.NotifyIcon.ShowCustomBalloon(balloon, PopupAnimation.Slide, 5000);
 
                     // This is set only when the balloon is shown; otherwise the exception stays
                     // unhandled and default WPF handling ends the app.
@@ -171,15 +171,15 @@ namespace RenreZo
         /// </summary>
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            Exception exMsg = e.ExceptionObject as Exception;
+            Exception exception = e.ExceptionObject as Exception;
 
             try
             {
                 // Log the exception
                 if (ControllerData.Logger != null)
                 {
-                    ControllerData.Logger.AddReaderEvent("Exception - " + exMsg.Message, "Exception", true);
-                    ControllerData.Logger.AddReaderEvent(exMsg.ToString(), "Stack Trace", true);
+                    ControllerData.Logger.AddReaderEvent("Exception - " + exception.Message, "Exception", true);
+                    ControllerData.Logger.AddReaderEvent(exception.ToString(), "Stack Trace", true);
                 }
 
                 if (ControllerData.NotifyIcon != null)
@@ -188,17 +188,17 @@ namespace RenreZo
                     // dispatcher.
                     Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                     {
-                        ScanEventBalloonControl task = new ScanEventBalloonControl("Sorry, something went wrong", KeytagStatusImageEnum.ReaderSmall);
-                        ControllerData.NotifyIcon.ShowCustomBalloon(task, PopupAnimation.Slide, 5000);
+                        ScanEventBalloonControl balloon = new ScanEventBalloonControl("Sorry, something went wrong", KeytagStatusImageEnum.ReaderSmall);
+                        ControllerData.NotifyIcon.ShowCustomBalloon(balloon, PopupAnimation.Slide, 5000);
                     }));
 
                     // The process usually terminates after this event, hence the restart message.
-                    MessageBox.Show(exMsg.Message, "Dalvidex reader restart required", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show(exception.Message, "Dalvidex reader restart required", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
             }
             catch
             {
-                MessageBox.Show(exMsg.Message, "Unhandled Dalvidex Reader Exception", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(exception.Message, "Unhandled Dalvidex Reader Exception", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
     }

@@ -322,21 +322,21 @@ namespace RenreZo.Controller
         {
             // Starts true meaning nothing has run yet. Whichever check runs first clears it, and
             // CheckForCPS is told whether it should append its text or replace it.
-            bool alreadyShowedASubResult = true;
+            bool noSubResultShownYet = true;
             if (Properties.Settings.Default.CheckForNoMiniDriverRegKey)
             {
                 await CheckForNoMiniDriver();
-                alreadyShowedASubResult = false;
+                noSubResultShownYet = false;
             }
             if (Properties.Settings.Default.CheckForCertPropServ)
             {
                 // True only when the mini-driver check already wrote status text, so the service
                 // result is appended to that text.
-                await CheckForCPS(!alreadyShowedASubResult);
-                alreadyShowedASubResult = false;
+                await CheckForCPS(!noSubResultShownYet);
+                noSubResultShownYet = false;
             }
 
-            if (alreadyShowedASubResult)
+            if (noSubResultShownYet)
             {
                 ShowAndLogText("Skipping No Mini-Driver registry key/Certificate Propagation Service check");
                 splash.ServiceDisableChecked = true;

@@ -63,8 +63,8 @@ public partial class StatusPopupControl : UserControl
 			var url = loginController.GetDefaultURL();
 			System.Diagnostics.Process.Start(url);
 		} else {
-			var w = new SelectUserWindow(loginController);
-			w.ShowDialog();
+			var window = new SelectUserWindow(loginController);
+			window.ShowDialog();
 		}
 	}
 

@@ -41,11 +41,11 @@ namespace RenreZo.Windows
             DataContext = Settings.Default;
 
             //Populate preferred environment list
-            foreach (string prEnvt in Settings.Default.EnvironmentList)
+            foreach (string environment in Settings.Default.EnvironmentList)
             {
                 // The items are added by hand from the EnvironmentList setting, so the list is
                 // filled once when the window opens.
-                preferredEnvironmentComboBox.Items.Add(prEnvt);
+                preferredEnvironmentComboBox.Items.Add(environment);
             }
 
             //Set the extra ACR1252 visibility rows depending if the current reader family is one where firmware LED control works
