@@ -425,7 +425,7 @@ namespace RenreZo.Controller
                 }
             }
             // If ACR1252 reader and the scan did not succeed, then flash red LED (or buzz buzzer)
-            if (!success && (directLEDControl | acr1252))
+            if (!success && (directLEDControl || acr1252))
             {
                 bool displayUpdated = false;
                 try
